@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
-using BepInEx.Configuration;
 using HarmonyLib;
-using GUIFramework;
 using BuildPieceSwap.Core;
 using UnityEngine;
 using Object = UnityEngine.Object;

@@ -2,6 +2,7 @@ using BuildPieceSwap.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 
 namespace BuildPieceSwap {

@@ -1,0 +1,127 @@
+// Stand-in for the Unity engine (UnityEngine.dll): the frame loop driven by the host (EngineLoop), Time,
+// Input with host setters, and KeyCode. Plain working replacement for running the mod outside the game.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine;
+
+// Host facing, stand-in only: the host calls Frame once per simulated frame and Reset between runs.
+public static class EngineLoop
+{
+    public static void Frame(float deltaTime = 1f / 60f)
+    {
+        Time.Advance(deltaTime);
+        foreach (var behaviour in Behaviours())
+        {
+            if (!Runs(behaviour)) continue;
+            if (!behaviour.started)
+            {
+                behaviour.started = true;
+                MonoBehaviour.Send(behaviour, MonoBehaviour.Message.Start);
+                if (!Runs(behaviour)) continue;
+            }
+            MonoBehaviour.Send(behaviour, MonoBehaviour.Message.Update);
+        }
+        foreach (var behaviour in Behaviours())
+            if (behaviour.started && Runs(behaviour)) MonoBehaviour.Send(behaviour, MonoBehaviour.Message.LateUpdate);
+        Input.EndFrame();
+    }
+
+    // Destroys every live root object (running OnDestroy), then forgets all objects, Time and Input.
+    public static void Reset()
+    {
+        foreach (var root in Object.Live.Values.OfType<GameObject>().Where(go => go.transform.parent is null).ToArray())
+            Object.Destroy(root);
+        Object.Live.Clear();
+        Time.Reset();
+        Input.Reset();
+    }
+
+    // A snapshot in creation order, so behaviours added or destroyed meanwhile don't disturb the pass.
+    static MonoBehaviour[] Behaviours() => Object.Live.Values.OfType<MonoBehaviour>().ToArray();
+
+    static bool Runs(MonoBehaviour behaviour) =>
+        !behaviour.destroyed && behaviour.awakened && behaviour.enabled && behaviour.gameObject.activeInHierarchy;
+}
+
+public static class Time
+{
+    public static float deltaTime { get; private set; }
+    public static float time { get; private set; }
+    public static float unscaledTime { get; private set; }
+    public static int frameCount { get; private set; }
+
+    internal static void Advance(float delta)
+    {
+        deltaTime = delta;
+        time += delta;
+        unscaledTime += delta;
+        frameCount++;
+    }
+
+    internal static void Reset()
+    {
+        deltaTime = time = unscaledTime = 0f;
+        frameCount = 0;
+    }
+}
+
+public static class Input
+{
+    static readonly HashSet<KeyCode> heldKeys = new HashSet<KeyCode>();
+    static readonly HashSet<KeyCode> pressedKeys = new HashSet<KeyCode>();
+    static readonly HashSet<int> clickedButtons = new HashSet<int>();
+
+    public static bool GetKey(KeyCode key) => heldKeys.Contains(key) || (IsMouseKey(key) && clickedButtons.Contains(key - KeyCode.Mouse0));
+    public static bool GetKeyDown(KeyCode key) => pressedKeys.Contains(key) || (IsMouseKey(key) && clickedButtons.Contains(key - KeyCode.Mouse0));
+    public static bool GetMouseButton(int button) => clickedButtons.Contains(button) || heldKeys.Contains(KeyCode.Mouse0 + button);
+    public static bool GetMouseButtonDown(int button) => clickedButtons.Contains(button) || pressedKeys.Contains(KeyCode.Mouse0 + button);
+    public static Vector2 mouseScrollDelta { get; private set; }
+
+    static bool IsMouseKey(KeyCode key) => key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6;
+
+    // Host setters, stand-in only. A key that goes from released to held counts as pressed for the
+    // coming frame; a click and a scroll last for the coming frame only.
+    public static void SetKey(KeyCode key, bool held)
+    {
+        if (!held) heldKeys.Remove(key);
+        else if (heldKeys.Add(key)) pressedKeys.Add(key);
+    }
+
+    public static void ClickMouseButton(int button) => clickedButtons.Add(button);
+    public static void Scroll(float y) => mouseScrollDelta = new Vector2(0f, mouseScrollDelta.y + y);
+
+    internal static void EndFrame()
+    {
+        pressedKeys.Clear();
+        clickedButtons.Clear();
+        mouseScrollDelta = Vector2.zero;
+    }
+
+    internal static void Reset()
+    {
+        EndFrame();
+        heldKeys.Clear();
+    }
+}
+
+public enum KeyCode
+{
+    None = 0,
+    Backspace = 8,
+    Tab = 9,
+    Return = 13,
+    Escape = 27,
+    Space = 32,
+    Alpha0 = 48, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52,
+    Alpha5 = 53, Alpha6 = 54, Alpha7 = 55, Alpha8 = 56, Alpha9 = 57,
+    A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, H = 104, I = 105, J = 106, K = 107, L = 108, M = 109,
+    N = 110, O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116, U = 117, V = 118, W = 119, X = 120, Y = 121, Z = 122,
+    RightShift = 303,
+    LeftShift = 304,
+    RightControl = 305,
+    LeftControl = 306,
+    RightAlt = 307,
+    LeftAlt = 308,
+    Mouse0 = 323, Mouse1 = 324, Mouse2 = 325, Mouse3 = 326, Mouse4 = 327, Mouse5 = 328, Mouse6 = 329,
+}
