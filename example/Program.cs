@@ -33,7 +33,7 @@ static class Program
         World.Place("piece_workbench", new Vector3(4, 0, 0), Quaternion.identity);
         var pole = World.Place("wood_pole2", new Vector3(0, 0, 3), Quaternion.Euler(0, 90, 0));
         pole.transform.localScale = new Vector3(1.5f, 1.5f, 1.5f);
-        player.m_lookAt = pole;
+        player.m_lookAt = pole.transform.position;
         Frames(3);
         Console.WriteLine("hover name before Alt: \"" + Hud.instance.m_hoverName.text + "\" shown=" + Hud.instance.m_hoverName.enabled);
         Input.SetKey(KeyCode.LeftAlt, true);
@@ -71,7 +71,7 @@ static class Program
 
         Section("A refused swap: the player stands too far away");
         player.transform.position = new Vector3(0, 0, -12);
-        player.m_lookAt = swapped;
+        player.m_lookAt = swapped.transform.position;
         Frames(2);
         Input.ClickMouseButton(0);
         Settle();

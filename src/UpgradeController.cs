@@ -19,7 +19,7 @@ namespace BuildPieceSwap {
         internal static bool Gesture => Player.m_localPlayer && HasHammer(Player.m_localPlayer) && Player.m_localPlayer.InPlaceMode() &&
             (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt));
         private static GameObject hiddenGhost;
-        private static int lastSource;
+        private static ZDOID lastSource;
 
         /// <summary>
         /// While the gesture is held the wheel reads zero for the camera, so scrolling moves the
@@ -70,10 +70,11 @@ namespace BuildPieceSwap {
             int source = view && view.IsValid() ? view.GetZDO().GetPrefab() : 0;
             // Offers only pieces the player knows, or any option under the no-cost cheat.
             Options = Catalog.Options(source).Where(id => player.NoCostCheat() || player.HaveRequirements(Catalog.Pieces[id], Player.RequirementMode.IsKnown)).ToArray();
-            // A new source clears the status, except while a request is pending, so its outcome is
-            // not wiped.
-            if (source != lastSource && !Network.Busy) Status = "";
-            lastSource = source;
+            // Hovering another piece clears the status, except while a request is pending. The
+            // piece's own id is compared, so the outcome stays when the swap changes its prefab.
+            var piece = view && view.IsValid() ? view.GetZDO().m_uid : ZDOID.None;
+            if (piece != lastSource && !Network.Busy) Status = "";
+            lastSource = piece;
             Selected = Selection.Selected(source, Options);
             // Scrolling is ignored while a request is pending.
             if (scroll != 0 && !Network.Busy) { Selected = Selection.Scroll(source, Options, -scroll); Status = ""; }
@@ -86,8 +87,8 @@ namespace BuildPieceSwap {
         }
         private static void RestoreGhost() { if (hiddenGhost) hiddenGhost.SetActive(true); hiddenGhost = null; }
         /// <summary>
-        /// lastSource 0 makes the next hovered piece count as new.
+        /// An empty lastSource makes the next hovered piece count as new.
         /// </summary>
-        internal static void Reset() { Selection.LeaveHammer(); RestoreGhost(); Visible = false; lastSource = 0; }
+        internal static void Reset() { Selection.LeaveHammer(); RestoreGhost(); Visible = false; lastSource = ZDOID.None; }
     }
 }

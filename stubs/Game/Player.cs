@@ -21,8 +21,8 @@ public class Player : MonoBehaviour
     public float m_health = 100f;
     public bool m_teleporting;
     public bool m_noPlacementCost;
-    /// <summary>What the player's camera points at; the host moves it.</summary>
-    public GameObject m_lookAt;
+    /// <summary>The point the player's camera looks at, or null for the sky; the host moves it.</summary>
+    public Vector3? m_lookAt;
     public readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     GameObject m_placementGhost, m_placementMarkerInstance;
     float m_placePressedTime = -1000f;
@@ -48,16 +48,17 @@ public class Player : MonoBehaviour
     {
         if (!InPlaceMode()) return;
         UpdateWearNTearHover();
-        if (m_placementGhost && m_lookAt) m_placementGhost.transform.position = m_lookAt.transform.position;
-        if (m_placementMarkerInstance) m_placementMarkerInstance.SetActive(m_lookAt);
+        if (m_placementGhost && m_lookAt.HasValue) m_placementGhost.transform.position = m_lookAt.Value;
+        if (m_placementMarkerInstance) m_placementMarkerInstance.SetActive(m_lookAt.HasValue);
         if (takeInput && Input.GetMouseButtonDown(0)) m_placePressedTime = Time.time;
     }
 
-    /// <summary>The piece looked at, the one the health bar shows.</summary>
+    /// <summary>The piece looked at (the nearest one within a metre of the point), the one the health bar shows.</summary>
     void UpdateWearNTearHover()
     {
-        var piece = m_lookAt ? m_lookAt.GetComponentInParent<Piece>() : null;
-        m_hoveringPiece = piece && piece.GetComponent<WearNTear>() ? piece : null;
+        m_hoveringPiece = !m_lookAt.HasValue ? null : UnityEngine.Object.FindObjectsOfType<WearNTear>()
+            .Where(w => Vector3.Distance(w.transform.position, m_lookAt.Value) <= 1f)
+            .OrderBy(w => Vector3.Distance(w.transform.position, m_lookAt.Value)).Select(w => w.GetComponent<Piece>()).FirstOrDefault();
     }
 
     public Piece GetHoveringPiece() => m_hoveringPiece;

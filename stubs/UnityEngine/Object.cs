@@ -33,6 +33,10 @@ public class Object
 
     public int GetInstanceID() => instanceId;
 
+    /// <summary>Live objects of type T; components only while their object is active in hierarchy.</summary>
+    public static T[] FindObjectsOfType<T>() where T : Object =>
+        Live.Values.OfType<T>().Where(o => !(o is Component c) || c.gameObject.activeInHierarchy).ToArray();
+
     static bool IsAlive(Object o) => o is not null && !o.destroyed;
     public static implicit operator bool(Object o) => IsAlive(o);
     public static bool operator ==(Object a, Object b)
