@@ -19,6 +19,7 @@ static class Program
 
         Section("Load: the mod loader loads the plug-in on game version " + global::Version.GetVersionString());
         Chainloader.Load(typeof(BuildPieceSwap.Plugin));
+        Chainloader.Load(typeof(CraftFromContainers.Plugin));
         if (global::Version.Current != "1.0.21") return 0;
 
         Section("Catalogue: the world starts and its routed RPC appears");
@@ -80,16 +81,18 @@ static class Program
         Input.SetKey(KeyCode.LeftAlt, false);
         Frames(1);
 
+        Containers.Run(player, swapped);
+
         EngineLoop.Reset();
         Directory.Delete(Paths.ConfigPath, true);
         return 0;
     }
 
-    static void Section(string title) => Console.WriteLine(Environment.NewLine + "== " + title);
-    static void Frames(int count) { for (int i = 0; i < count; i++) EngineLoop.Frame(); }
+    internal static void Section(string title) => Console.WriteLine(Environment.NewLine + "== " + title);
+    internal static void Frames(int count) { for (int i = 0; i < count; i++) EngineLoop.Frame(); }
 
     /// <summary>Runs frames until the status line stops changing from "Waiting for server".</summary>
-    static void Settle()
+    internal static void Settle()
     {
         for (int i = 0; i < 60 * 15; i++)
         {
@@ -100,10 +103,10 @@ static class Program
 
     static GameObject Find(string name) => Resources.FindObjectsOfTypeAll<GameObject>().LastOrDefault(g => g.name == name);
     static bool Shown(string name) { var go = Find(name); return go && go.activeInHierarchy; }
-    static string Text(string name) { var go = Find(name); return go ? go.GetComponent<TMP_Text>().text : ""; }
+    internal static string Text(string name) { var go = Find(name); return go ? go.GetComponent<TMP_Text>().text : ""; }
     static GameObject Ghost() => Find("PlacementGhost");
 
-    static string Items(Inventory inventory) => string.Join(", ", inventory.GetAllItemsInGridOrder()
+    internal static string Items(Inventory inventory) => string.Join(", ", inventory.GetAllItemsInGridOrder()
         .Select(i => Localization.instance.Localize(i.m_shared.m_name) + " x" + i.m_stack));
 
     static string Describe(GameObject piece)
@@ -115,7 +118,7 @@ static class Program
     }
 
     /// <summary>Prints the overlay as the player sees it: slots, border, name, requirements, status.</summary>
-    static void Overlay()
+    internal static void Overlay()
     {
         if (!Shown("BuildPieceSwapCarousel")) { Console.WriteLine("  overlay hidden"); return; }
         for (int i = 0; i < 3; i++)

@@ -108,6 +108,7 @@ public class Player : MonoBehaviour
         if (held != null) m_rightItem = held;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
         if (mode == RequirementMode.IsKnown) return piece.m_resources.All(r => m_knownMaterial.Contains(r.m_resItem.m_itemData.m_shared.m_name));
