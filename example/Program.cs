@@ -21,9 +21,16 @@ static class Program
         Chainloader.Load(typeof(BuildPieceSwap.Plugin));
         if (global::Version.Current != "1.0.21") return 0;
 
+        Section("World journal: recovery records left by an earlier run");
+        Journal.Leave();
+
         Section("Catalogue: the world starts and its routed RPC appears");
         World.Start(savePath: Path.Combine(Paths.ConfigPath, "world.db"));
+        Journal.Load();
         Frames(3);
+
+        Section("World journal: replayed as the world started, checkpointed by a world save");
+        Journal.Replayed();
 
         Section("Gesture and overlay: hammer in hand, looking at a placed piece, Alt held");
         var player = World.SpawnPlayer(new Vector3(0, 0, 0));

@@ -219,6 +219,7 @@ public class ZDOMan
     public void ForceSendZDO(ZDOID id) => GetZDO(id)?.IncreaseDataRevision();
 
     /// <summary>Removes the ZDO and destroys the object created for it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandleDestroyedZDO(ZDOID uid)
     {
         var zdo = GetZDO(uid);
