@@ -80,6 +80,7 @@ static class Program
         Input.SetKey(KeyCode.LeftAlt, false);
         Frames(1);
 
+        RemotePeers.Run();
         EngineLoop.Reset();
         Directory.Delete(Paths.ConfigPath, true);
         return 0;
