@@ -89,7 +89,7 @@ static class Program
         Frames(1);
 
         Containers.Run(player, swapped);
-
+        RemotePeers.Run();
         EngineLoop.Reset();
         Directory.Delete(Paths.ConfigPath, true);
         return 0;
