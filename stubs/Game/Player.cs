@@ -113,7 +113,7 @@ public class Player : MonoBehaviour
     {
         if (mode == RequirementMode.IsKnown) return piece.m_resources.All(r => m_knownMaterial.Contains(r.m_resItem.m_itemData.m_shared.m_name));
         if (piece.m_craftingStation && !m_noPlacementCost && !CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position)) return false;
-        return m_noPlacementCost || piece.m_resources.All(r => m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.GetAmount(1));
+        return m_noPlacementCost || ZoneSystem.instance.GetGlobalKey(piece.FreeBuildKey()) || piece.m_resources.All(r => m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.GetAmount(1));
     }
 
     /// <summary>A piece that needs a station can only be removed near one.</summary>
