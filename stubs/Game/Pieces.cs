@@ -16,7 +16,6 @@ public class ZoneSystem : MonoBehaviour
     void Awake() { instance = this; }
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
     public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key);
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key);
 }
 
 public class Game : MonoBehaviour
@@ -209,8 +208,6 @@ public class Piece : MonoBehaviour
         return view && view.IsValid() ? view.GetZDO().GetLong(ZDOVars.s_creator) : 0L;
     }
 
-    public void SetCreator(long playerID) => GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, playerID);
-
     /// <summary>The global key under which building this piece costs nothing.</summary>
     public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
 }
@@ -294,17 +291,14 @@ public class PrivateArea : MonoBehaviour
 {
     public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
     public float m_radius = 32f;
-    bool m_enabled = true;
-    readonly List<long> m_permitted = new List<long>();
+    public readonly List<long> m_permitted = new List<long>();
     void Awake() { m_allAreas.Add(this); }
     void OnDestroy() { m_allAreas.Remove(this); }
 
-    public bool IsEnabled() => m_enabled;
-    public void SetEnabled(bool enabled) => m_enabled = enabled;
+    public bool IsEnabled() => isActiveAndEnabled;
     public bool IsInside(Vector3 point, float radius) =>
         Math.Sqrt((point.x - transform.position.x) * (point.x - transform.position.x) + (point.z - transform.position.z) * (point.z - transform.position.z)) < m_radius + radius;
     public bool IsPermitted(long playerID) => m_permitted.Contains(playerID);
-    public void AddPermitted(long playerID, string playerName) => m_permitted.Add(playerID);
 }
 
 /// <summary>A chest: its inventory, kept in its ZDO by Save.</summary>

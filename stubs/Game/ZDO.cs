@@ -35,7 +35,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public long UserID { get; }
     public uint ID { get; }
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() * 31 + ID.GetHashCode();
@@ -58,25 +57,21 @@ public class ZPackage
     public void Load(byte[] data) { stream = new MemoryStream(); stream.Write(data, 0, data.Length); stream.Position = 0; Open(); }
 
     public void Write(int value) => writer.Write(value);
-    public void Write(uint value) => writer.Write(value);
     public void Write(long value) => writer.Write(value);
     public void Write(bool value) => writer.Write(value);
     public void Write(float value) => writer.Write(value);
     public void Write(string value) => writer.Write(value ?? "");
     public void Write(byte[] value) { writer.Write(value.Length); writer.Write(value); }
-    public void Write(ZPackage package) => Write(package.GetArray());
     public void Write(ZDOID id) { writer.Write(id.UserID); writer.Write(id.ID); }
     public void Write(Vector3 v) { writer.Write(v.x); writer.Write(v.y); writer.Write(v.z); }
     public void Write(Quaternion q) { writer.Write(q.x); writer.Write(q.y); writer.Write(q.z); writer.Write(q.w); }
 
     public int ReadInt() => reader.ReadInt32();
-    public uint ReadUInt() => reader.ReadUInt32();
     public long ReadLong() => reader.ReadInt64();
     public bool ReadBool() => reader.ReadBoolean();
     public float ReadSingle() => reader.ReadSingle();
     public string ReadString() => reader.ReadString();
     public byte[] ReadByteArray() => reader.ReadBytes(reader.ReadInt32());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public ZDOID ReadZDOID() => new ZDOID(reader.ReadInt64(), reader.ReadUInt32());
     public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
     public Quaternion ReadQuaternion() => new Quaternion(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
@@ -95,7 +90,6 @@ public static class ZDOVars
     public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
     public static readonly int s_playerName = "playerName".GetStableHashCode();
-    public static readonly int s_enabled = "enabled".GetStableHashCode();
 }
 
 /// <summary>A networked object's data: prefab, pose, owner and typed values by key hash.</summary>
@@ -145,7 +139,6 @@ public class ZDO
     public float GetFloat(int hash, float defaultValue = 0f) => floats.TryGetValue(hash, out var v) ? v : defaultValue;
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => ints.TryGetValue(hash, out var v) ? v : defaultValue;
-    public bool GetBool(string name, bool defaultValue = false) => GetInt(name, defaultValue ? 1 : 0) != 0;
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => longs.TryGetValue(hash, out var v) ? v : defaultValue;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
