@@ -151,8 +151,6 @@ public class ZInput
         switch (key)
         {
             case KeyCode.LeftAlt: case KeyCode.RightAlt: return "Alt";
-            case KeyCode.LeftShift: case KeyCode.RightShift: return "Shift";
-            case KeyCode.LeftControl: case KeyCode.RightControl: return "Ctrl";
             default: return key.ToString();
         }
     }
@@ -163,8 +161,6 @@ public class ZInput
         switch (key)
         {
             case KeyCode.Mouse0: return "<Mouse>/leftButton";
-            case KeyCode.Mouse1: return "<Mouse>/rightButton";
-            case KeyCode.Mouse2: return "<Mouse>/middleButton";
             default: return "<Keyboard>/" + key.ToString().ToLowerInvariant();
         }
     }

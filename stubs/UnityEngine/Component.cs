@@ -20,15 +20,9 @@ public class Component : Object
     {
         if (gameObject is not null) gameObject.name = value;
     }
-    public string tag { get => gameObject.tag; set => gameObject.tag = value; }
     public bool CompareTag(string tag) => gameObject.CompareTag(tag);
 
     public T GetComponent<T>() => gameObject is null ? default : gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => gameObject?.GetComponent(type);
-    public T[] GetComponents<T>() => gameObject?.GetComponents<T>() ?? new T[0];
-    public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-    public T GetComponentInChildren<T>(bool includeInactive) => gameObject is null ? default : gameObject.GetComponentInChildren<T>(includeInactive);
-    public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject?.GetComponentsInChildren<T>(includeInactive) ?? new T[0];
     public T GetComponentInParent<T>() => gameObject is null ? default : gameObject.GetComponentInParent<T>();
 }

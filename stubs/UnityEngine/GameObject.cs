@@ -11,7 +11,6 @@ public sealed class GameObject : Object
     internal readonly List<Component> Components = new List<Component>();
     bool activeSelfValue = true;
 
-    public GameObject() : this("New Game Object", Type.EmptyTypes) { }
     public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
     // A Transform type among the components picks the kind of transform; the rest are added.
@@ -95,13 +94,6 @@ public sealed class GameObject : Object
             if (component is T match) return match;
         return default;
     }
-
-    public Component GetComponent(Type type) => Components.FirstOrDefault(type.IsInstanceOfType);
-
-    public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
-
-    public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-    public T GetComponentInChildren<T>(bool includeInactive) => InHierarchy(includeInactive).SelectMany(go => go.Components).OfType<T>().FirstOrDefault();
 
     public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => InHierarchy(includeInactive).SelectMany(go => go.Components).OfType<T>().ToArray();

@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine (UnityEngine.dll): Matrix4x4 (TRS, products, point and vector transforms,
-// general inverse). Plain working replacement for running the mod outside the game.
+// Stand-in for the Unity engine (UnityEngine.dll): Matrix4x4 (TRS, products, point transforms, general
+// inverse). Plain working replacement for running the mod outside the game.
 using System;
 
 namespace UnityEngine;
@@ -47,11 +47,6 @@ public struct Matrix4x4
 
     public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
 
-    public void SetColumn(int index, Vector4 column)
-    {
-        for (int row = 0; row < 4; row++) this[row, index] = column[row];
-    }
-
     // Translation * rotation * scale.
     public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
     {
@@ -82,17 +77,6 @@ public struct Matrix4x4
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
         m10 * p.x + m11 * p.y + m12 * p.z + m13,
         m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-        return MultiplyPoint3x4(p) / w;
-    }
-
-    public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-        m00 * v.x + m01 * v.y + m02 * v.z,
-        m10 * v.x + m11 * v.y + m12 * v.z,
-        m20 * v.x + m21 * v.y + m22 * v.z);
 
     // Gauss-Jordan elimination with partial pivoting in double precision; a singular matrix gives zero.
     public Matrix4x4 inverse

@@ -47,7 +47,6 @@ public class Object
     public static bool operator !=(Object a, Object b) => !(a == b);
     public override bool Equals(object other) => ReferenceEquals(this, other);
     public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
-    public override string ToString() => name;
 
     void MarkDestroyed()
     {

@@ -40,7 +40,6 @@ public class CapsuleCollider : Collider
 [Flags]
 public enum MeshColliderCookingOptions
 {
-    None = 0,
     CookForFasterSimulation = 2,
     EnableMeshCleaning = 4,
     WeldColocatedVertices = 8,
@@ -62,7 +61,6 @@ public class Rigidbody : Component
 
 public class PhysicMaterial : Object
 {
-    public PhysicMaterial(string name) { this.name = name; }
 }
 
 public static class Physics

@@ -40,14 +40,10 @@ public sealed class Mesh : Object
 
 public class MeshFilter : Component
 {
-    public Mesh sharedMesh { get; set; }
-    // Plain stand-in: shares sharedMesh instead of making a per-object copy.
-    public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
 }
 
 public class Renderer : Component
 {
-    public bool enabled { get; set; } = true;
 }
 
 public class MeshRenderer : Renderer

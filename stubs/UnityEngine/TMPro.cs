@@ -7,11 +7,11 @@ using UnityEngine.UI;
 
 namespace TMPro;
 
-public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight }
+public enum TextAlignmentOptions { TopLeft }
 
-public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+public enum TextWrappingModes { Normal }
 
-public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+public enum TextOverflowModes { Overflow }
 
 public abstract class TMP_Text : MaskableGraphic
 {

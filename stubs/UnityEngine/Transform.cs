@@ -18,7 +18,6 @@ public class Transform : Component, IEnumerable
     protected Transform() { }
 
     public Transform parent { get => parentTransform; set => SetParent(value, true); }
-    public void SetParent(Transform p) => SetParent(p, true);
 
     public void SetParent(Transform p, bool worldPositionStays)
     {
@@ -65,9 +64,6 @@ public class Transform : Component, IEnumerable
         localScaleValue = source.localScaleValue;
     }
 
-    public int childCount => Children.Count;
-    public Transform GetChild(int index) => Children[index];
-
     public IEnumerator GetEnumerator()
     {
         for (int i = 0; i < Children.Count; i++) yield return Children[i];
@@ -102,20 +98,9 @@ public class Transform : Component, IEnumerable
         siblings.Insert(Math.Max(0, Math.Min(index, siblings.Count)), this);
     }
 
-    public Transform root
-    {
-        get
-        {
-            var current = this;
-            while (current.parentTransform is not null) current = current.parentTransform;
-            return current;
-        }
-    }
-
     public Vector3 localPosition { get => localPositionValue; set => localPositionValue = value; }
     public Quaternion localRotation { get => localRotationValue; set => localRotationValue = value; }
     public Vector3 localScale { get => localScaleValue; set => localScaleValue = value; }
-    public Vector3 localEulerAngles { get => localRotationValue.eulerAngles; set => localRotationValue = Quaternion.Euler(value); }
 
     public Vector3 position
     {
@@ -131,8 +116,6 @@ public class Transform : Component, IEnumerable
 
     // Component-wise product of the local scales up the chain (exact without rotated non-uniform scale).
     public Vector3 lossyScale => parentTransform is null ? localScaleValue : Vector3.Scale(parentTransform.lossyScale, localScaleValue);
-
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
     {
@@ -153,12 +136,6 @@ public class Transform : Component, IEnumerable
 
     public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
     public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-    public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-    public Vector3 forward => rotation * Vector3.forward;
-    public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
 }
 
 public sealed class RectTransform : Transform

@@ -11,9 +11,6 @@ public class VertexHelper
     readonly List<(Vector3 Position, Color Color, Vector2 Uv)> vertices = new List<(Vector3 Position, Color Color, Vector2 Uv)>();
     readonly List<int> indices = new List<int>();
 
-    public int currentVertCount => vertices.Count;
-    public int currentIndexCount => indices.Count;
-
     public void Clear()
     {
         vertices.Clear();
@@ -31,7 +28,6 @@ public class VertexHelper
 
     // Stand-in only, for the host to read what was built.
     public IReadOnlyList<(Vector3 Position, Color Color, Vector2 Uv)> Vertices => vertices;
-    public IReadOnlyList<int> Indices => indices;
 }
 
 // Graphics need a RectTransform: objects holding graphics are created with

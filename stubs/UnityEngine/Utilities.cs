@@ -47,7 +47,5 @@ public static class JsonUtility
 
 public static class Debug
 {
-    public static void Log(object message) => Console.WriteLine(message);
-    public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
     public static void LogError(object message) => Console.Error.WriteLine("[Error] " + message);
 }
