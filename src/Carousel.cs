@@ -219,9 +219,10 @@ namespace BuildPieceSwap {
                 backgrounds[i].Display(backgroundSprite, i, backgroundColor);
             }
             // Selected 0 means no replacement; the hovered piece name and the "empty" message are
-            // shown.
+            // shown, and the cleared target makes a later selection relabel.
             if (selected == 0) {
                 name.text = UpgradeController.Hover ? Texts.Name(UpgradeController.Hover) : "";
+                labelledTarget = 0;
                 detail.text = Texts.Get("empty");
             } else {
                 string language = Localization.instance.GetSelectedLanguage();

@@ -56,7 +56,7 @@ internal static class InventoryEscrow
 
     /// <summary>
     /// Puts the old piece's recipe into the inventory. Nothing is added while its free-build key is
-    /// set. An entry that cannot be added throws.
+    /// set, and entries that are not recoverable are skipped. An entry that cannot be added throws.
     /// </summary>
     static void AddRecipe(Inventory inventory, Piece old)
     {
@@ -64,8 +64,8 @@ internal static class InventoryEscrow
         foreach (var cost in old.m_resources)
         {
             var wanted = cost.GetAmount(1);
-            if (wanted <= 0) continue;
-            if (!cost.m_recover || !cost.m_resItem || !inventory.AddItem(cost.m_resItem.gameObject, wanted))
+            if (wanted <= 0 || !cost.m_recover) continue;
+            if (!cost.m_resItem || !inventory.AddItem(cost.m_resItem.gameObject, wanted))
                 throw new InvalidOperationException(Texts.Get("space"));
         }
     }

@@ -298,6 +298,12 @@ namespace BuildPieceSwap.Tests
             Assert.True(InventoryEscrow.Settle(game.Player, paid, true));
             Assert.Null(PendingPayment.Read(game.Player));
             Assert.Equal(full, InventoryEscrow.Save(inventory));
+
+            // An entry of the old recipe that is not recoverable is skipped; the rest comes back.
+            Catalog.Pieces["woodiron_pole".GetStableHashCode()].m_resources.Last().m_recover = false;
+            inventory.RemoveItem(inventory.GetAllItems().Last(), 2);
+            Assert.True(InventoryEscrow.Settle(game.Player, new PendingPayment { From = "woodiron_pole".GetStableHashCode() }, true));
+            Assert.Equal(full, InventoryEscrow.Save(inventory));
         }
 
         [Fact]
