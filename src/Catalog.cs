@@ -7,8 +7,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
-using HarmonyLib;
-using Object = UnityEngine.Object;
 using BuildPieceSwap.Core;
 
 namespace BuildPieceSwap

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Bootstrap;
-using UnityEngine;
 using HarmonyLib;
 
 namespace BuildPieceSwap

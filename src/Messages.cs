@@ -1,6 +1,5 @@
 namespace BuildPieceSwap
 {
-    using BepInEx.Logging;
     using Core;
     using System;
     using System.Collections.Generic;

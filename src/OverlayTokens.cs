@@ -1,11 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
-using HarmonyLib;
-using BuildPieceSwap.Core;
 using UnityEngine;
-using Object = UnityEngine.Object;
-using Random = System.Random;
 
 namespace BuildPieceSwap;
 

@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using BepInEx;
 using HarmonyLib;
-using BuildPieceSwap.Core;
 
 namespace BuildPieceSwap
 {

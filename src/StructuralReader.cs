@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using BuildPieceSwap.Core;
-using HarmonyLib;
 using UnityEngine;
 
 namespace BuildPieceSwap;

@@ -1,4 +1,3 @@
-using BuildPieceSwap.Core;
 using System.Collections.Generic;
 
 namespace BuildPieceSwap {

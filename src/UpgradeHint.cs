@@ -1,8 +1,4 @@
-using System;
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Bootstrap;
-using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
