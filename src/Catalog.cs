@@ -264,7 +264,7 @@ namespace BuildPieceSwap
         /// -0f compares equal to 0f and is printed as "0". "R" with the invariant culture gives
         /// locale-independent text.
         /// </summary>
-        private static string Number(float v) { return ((v == 0f ? 0f : v)).ToString("R", CultureInfo.InvariantCulture); }
+        private static string Number(float v) { return (v == 0f ? 0f : v).ToString("R", CultureInfo.InvariantCulture); }
         private static string Vec(Vector3 v) { return Number(v.x) + "," + Number(v.y) + "," + Number(v.z); }
         /// <summary>
         /// Returns zero unless the pair is offset-rect in either order.

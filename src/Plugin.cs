@@ -56,7 +56,7 @@ namespace BuildPieceSwap
                 compatible = true;
                 Log.LogInfo("BuildPieceSwap " + PluginVersion + " initialized; structural catalogue will be built from registered pieces.");
             }
-            catch (System.Exception error)
+            catch (Exception error)
             {
                 compatible = false;
                 // harmony is still null when Catalog.Initialize threw.
@@ -82,7 +82,7 @@ namespace BuildPieceSwap
             if (!compatible) return;
             // A failure is logged, and Tick is tried again on the next frame.
             try { Network.Tick(); }
-            catch (System.Exception error) { Log.LogError("Upgrade update stopped safely: " + error); }
+            catch (Exception error) { Log.LogError("Upgrade update stopped safely: " + error); }
         }
         private void LateUpdate()
         {
@@ -90,9 +90,9 @@ namespace BuildPieceSwap
             // Hide on failure so a stale overlay is not left on screen. The hint is guarded
             // separately so one failure does not stop the other.
             try { Carousel.Render(); }
-            catch (System.Exception error) { Carousel.Hide(); Log.LogWarning("Overlay unavailable: " + error.Message); }
+            catch (Exception error) { Carousel.Hide(); Log.LogWarning("Overlay unavailable: " + error.Message); }
             try { UpgradeHint.Render(); }
-            catch (System.Exception error) { Log.LogWarning("Upgrade hint unavailable: " + error.Message); }
+            catch (Exception error) { Log.LogWarning("Upgrade hint unavailable: " + error.Message); }
         }
         private void OnDestroy()
         {

@@ -18,10 +18,10 @@ internal static class StructuralReader
     /// A type that is not found stays null, so Kind never reports that kind and such components
     /// take the fallback checks below.
     /// </summary>
-    private static readonly System.Type VisualOnly = typeof(Piece).Assembly.GetType("RandomMaterialValues");
-    private static readonly System.Type MaterialNotifier = typeof(Piece).Assembly.GetType("MaterialManNotifier");
-    private static readonly System.Type VisualRotation = typeof(Piece).Assembly.GetType("RandomPieceRotation");
-    private static readonly System.Type MeshCombine = System.Type.GetType("SimpleMeshCombine, assembly_simplemeshcombine", false);
+    private static readonly Type VisualOnly = typeof(Piece).Assembly.GetType("RandomMaterialValues");
+    private static readonly Type MaterialNotifier = typeof(Piece).Assembly.GetType("MaterialManNotifier");
+    private static readonly Type VisualRotation = typeof(Piece).Assembly.GetType("RandomPieceRotation");
+    private static readonly Type MeshCombine = Type.GetType("SimpleMeshCombine, assembly_simplemeshcombine", false);
 
     internal static string Number(float value)
     {
@@ -46,7 +46,7 @@ internal static class StructuralReader
     /// </summary>
     private static bool Fragment(Transform child, WearNTear wear)
     {
-        foreach (var root in Native.Get<IEnumerable<GameObject>>(wear, "m_fragmentRoots") ?? System.Array.Empty<GameObject>())
+        foreach (var root in Native.Get<IEnumerable<GameObject>>(wear, "m_fragmentRoots") ?? Array.Empty<GameObject>())
             if (root && (child == root.transform || child.IsChildOf(root.transform))) return true;
         return false;
     }
@@ -57,7 +57,7 @@ internal static class StructuralReader
     /// </summary>
     private static StructuralComponent Kind(Component component)
     {
-        System.Type type = component.GetType();
+        Type type = component.GetType();
         if (type == typeof(Piece)) return StructuralComponent.Piece;
         if (type == typeof(WearNTear)) return StructuralComponent.WearNTear;
         if (type == typeof(ZNetView)) return StructuralComponent.ZNetView;

@@ -30,9 +30,9 @@ namespace BuildPieceSwap {
         /// Harmony transpiler that points every call to ZInput.GetMouseScrollWheel at CameraScroll
         /// and passes all other instructions through unchanged.
         /// </summary>
-        internal static IEnumerable<HarmonyLib.CodeInstruction> CameraInput(IEnumerable<HarmonyLib.CodeInstruction> instructions) {
-            var native = HarmonyLib.AccessTools.Method(typeof(ZInput), nameof(ZInput.GetMouseScrollWheel));
-            var replacement = HarmonyLib.AccessTools.Method(typeof(UpgradeController), nameof(CameraScroll));
+        internal static IEnumerable<CodeInstruction> CameraInput(IEnumerable<CodeInstruction> instructions) {
+            var native = AccessTools.Method(typeof(ZInput), nameof(ZInput.GetMouseScrollWheel));
+            var replacement = AccessTools.Method(typeof(UpgradeController), nameof(CameraScroll));
             foreach (var instruction in instructions) {
                 if (instruction.Calls(native)) instruction.operand = replacement;
                 yield return instruction;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace BuildPieceSwap.Core
@@ -17,14 +18,14 @@ namespace BuildPieceSwap.Core
 
     public static class GridShape
     {
-        public static GridPoint PivotOffset(System.Collections.Generic.IEnumerable<GridPoint> source, System.Collections.Generic.IEnumerable<GridPoint> target)
+        public static GridPoint PivotOffset(IEnumerable<GridPoint> source, IEnumerable<GridPoint> target)
         {
             var from = source.ToArray(); var to = target.ToArray();
             // Returns the source's minimum corner minus the target's, per axis. Empty input
             // throws.
             return new GridPoint((from.Min(p=>p.X)-to.Min(p=>p.X))/100000.0,(from.Min(p=>p.Y)-to.Min(p=>p.Y))/100000.0,(from.Min(p=>p.Z)-to.Min(p=>p.Z))/100000.0);
         }
-        public static bool Matches(System.Collections.Generic.IEnumerable<GridPoint> left, System.Collections.Generic.IEnumerable<GridPoint> right, string policy)
+        public static bool Matches(IEnumerable<GridPoint> left, IEnumerable<GridPoint> right, string policy)
         {
             GridPoint[] a = left.OrderBy(p=>p.X).ThenBy(p=>p.Y).ThenBy(p=>p.Z).ToArray();
             GridPoint[] b = right.OrderBy(p=>p.X).ThenBy(p=>p.Y).ThenBy(p=>p.Z).ToArray();
