@@ -201,7 +201,7 @@ namespace BuildPieceSwap {
                 z = local.z;
             }
             var anchor = HoverLayout.Anchor(right, low, top, cell, theme.healthGapUnits);
-            panel.localPosition = new Vector3(anchor.Item1, anchor.Item2, z);
+            panel.localPosition = new Vector3(anchor.X, anchor.Top, z);
             // hidHover records that this code disabled the hover name, so Hide re-enables only
             // what it turned off.
             if (hoverSource.enabled) { hoverSource.enabled = false; hidHover = true; }

@@ -14,11 +14,11 @@ namespace BuildPieceSwap
     internal static class Catalog
     {
         /// <summary>
-        /// One row per preset line. Item2 and Item3 are the paired prefab names. Item4 is the
-        /// relation kind: "space-…", "offset-rect", "grid…" or another value.
+        /// One row per preset line: its label, the two paired prefab names and the relation kind:
+        /// "space-…", "offset-rect", "grid…" or another value.
         /// </summary>
-        private static readonly List<ValueTuple<string, string, string, string>> pairs =
-            new List<ValueTuple<string, string, string, string>>();
+        private static readonly List<(string Label, string PrefabA, string PrefabB, string Relation)> pairs =
+            new List<(string Label, string PrefabA, string PrefabB, string Relation)>();
         internal static readonly Dictionary<int, Piece> Pieces = new Dictionary<int, Piece>();
         private static readonly Dictionary<int, string> localShapes = new Dictionary<int, string>();
         private static CompatibilityIndex index;
@@ -142,7 +142,7 @@ namespace BuildPieceSwap
                         excluded++;
                         // Only pieces named in the preset are reported; other exclusions are just
                         // counted.
-                        if (pairs.Any(p => p.Item2 == descriptor.Name || p.Item3 == descriptor.Name))
+                        if (pairs.Any(p => p.PrefabA == descriptor.Name || p.PrefabB == descriptor.Name))
                             Plugin.Log.LogWarning("Excluded audited piece " + descriptor.Name + ": " + reason);
                         continue;
                     }
@@ -158,12 +158,12 @@ namespace BuildPieceSwap
             }
 
             var present = new HashSet<int>(descriptors.Select(d => d.Id));
-            var curated = new List<ValueTuple<int, int>>();
+            var curated = new List<(int, int)>();
             foreach (var pair in pairs)
             {
-                int a = pair.Item2.GetStableHashCode(), b = pair.Item3.GetStableHashCode();
+                int a = pair.PrefabA.GetStableHashCode(), b = pair.PrefabB.GetStableHashCode();
                 if (present.Contains(a) && present.Contains(b) && CuratedCompatible(Pieces[a], Pieces[b]))
-                    curated.Add(new ValueTuple<int, int>(a, b));
+                    curated.Add((a, b));
             }
             index = CompatibilityIndex.Build(descriptors, curated);
             // Changing either the preset or the built index changes the signature.
@@ -241,22 +241,22 @@ namespace BuildPieceSwap
             {
                 string an = Native.PrefabName(a.gameObject), bn = Native.PrefabName(b.gameObject);
                 // Matches the pair in either order. No match yields the default tuple with a null
-                // Item4, so the result is false.
-                var pair = pairs.FirstOrDefault(p => p.Item2 == an && p.Item3 == bn || p.Item2 == bn && p.Item3 == an);
-                if (pair.Item4 == null || a.transform.localScale != b.transform.localScale) return false;
+                // Relation, so the result is false.
+                var pair = pairs.FirstOrDefault(p => p.PrefabA == an && p.PrefabB == bn || p.PrefabA == bn && p.PrefabB == an);
+                if (pair.Relation == null || a.transform.localScale != b.transform.localScale) return false;
                 ZNetView az = a.GetComponent<ZNetView>(), bz = b.GetComponent<ZNetView>();
                 if (az.m_type != bz.m_type || az.m_persistent != bz.m_persistent ||
                     az.m_distant != bz.m_distant || az.m_syncInitialScale != bz.m_syncInitialScale)
                     return false;
                 // Only exact mathematical snap-space relations are automatic.
-                bool spaceMatch = pair.Item4.StartsWith("space-", StringComparison.Ordinal) || pair.Item4 == "offset-rect";
+                bool spaceMatch = pair.Relation.StartsWith("space-", StringComparison.Ordinal) || pair.Relation == "offset-rect";
                 // space- and offset-rect relations compare snap grids through GridShape. Every
                 // other kind needs identical rounded snap profiles.
-                if (spaceMatch ? !GridShape.Matches(GridPoints(a), GridPoints(b), pair.Item4) : SnapProfile(a) != SnapProfile(b)) return false;
+                if (spaceMatch ? !GridShape.Matches(GridPoints(a), GridPoints(b), pair.Relation) : SnapProfile(a) != SnapProfile(b)) return false;
                 string ac = CollisionProfile(a), bc = CollisionProfile(b);
                 // Both pieces need a readable collider profile. Profiles must be equal unless the
                 // relation is space-, offset-rect or grid-based.
-                return ac != null && bc != null && (spaceMatch || pair.Item4.StartsWith("grid", StringComparison.Ordinal) || ac == bc);
+                return ac != null && bc != null && (spaceMatch || pair.Relation.StartsWith("grid", StringComparison.Ordinal) || ac == bc);
             }
             catch { return false; }
         }
@@ -272,8 +272,8 @@ namespace BuildPieceSwap
         internal static Vector3 Alignment(Piece source, Piece target)
         {
             string sourceName = Native.PrefabName(source.gameObject), targetName = Native.PrefabName(target.gameObject);
-            if (!pairs.Any(p => p.Item4 == "offset-rect" && (p.Item2 == sourceName && p.Item3 == targetName ||
-                    p.Item3 == sourceName && p.Item2 == targetName))) return Vector3.zero;
+            if (!pairs.Any(p => p.Relation == "offset-rect" && (p.PrefabA == sourceName && p.PrefabB == targetName ||
+                    p.PrefabB == sourceName && p.PrefabA == targetName))) return Vector3.zero;
             GridPoint offset = GridShape.PivotOffset(GridPoints(source), GridPoints(target));
             // For example, an offset X of 50000 moves the piece 0.5 along x.
             return new Vector3(offset.X / 100000f, offset.Y / 100000f, offset.Z / 100000f);
