@@ -30,7 +30,7 @@ namespace BuildPieceSwap
         private static long Server { get { return ZNet.instance.IsServer() ? ZNet.GetUID() : Native.Call<long>(ZRoutedRpc.instance, "GetServerPeerID"); } }
         private static string Protocol { get { return "0.2.1/Valheim-1.0.21/" + Catalog.Signature; } }
 
-        private static ZPackage Packet(Kind kind) { ZPackage one = new ZPackage(); one.Write((int)kind); return one; }
+        private static ZPackage Packet(Kind kind) { ZPackage package = new ZPackage(); package.Write((int)kind); return package; }
         private static void Send(long peer, ZPackage p) { if (peer == ZNet.GetUID()) Handle(peer, new ZPackage(p.GetArray())); else registered.InvokeRoutedRPC(peer, RpcName, p); }
         private static void SendOperation(long peer, Kind kind, PendingPayment operation)
         {
@@ -263,17 +263,17 @@ namespace BuildPieceSwap
                 if (SwapEngine.IsRecovering(op.Source))
                 { if (kind == Kind.Request) Refuse(sender, op.Id, "recovery"); return; }
                 ZDO data = ZDOMan.instance.GetZDO(op.Source); string active = data?.GetString(TxKey, "") ?? "";
-                long id2 = player.GetPlayerID(); if (id2 == 0) return;
-                OperationPhase phase2 = data == null ? OperationPhase.None : (OperationPhase)data.GetInt(PhaseKey);
-                bool same = active == op.Id && data != null && data.GetLong(ActorKey) == id2 && data.GetInt(FromKey) == op.From && data.GetInt(ToKey) == op.To;
+                long actorId = player.GetPlayerID(); if (actorId == 0) return;
+                OperationPhase activePhase = data == null ? OperationPhase.None : (OperationPhase)data.GetInt(PhaseKey);
+                bool same = active == op.Id && data != null && data.GetLong(ActorKey) == actorId && data.GetInt(FromKey) == op.From && data.GetInt(ToKey) == op.To;
                 if (kind == Kind.Request)
                 {
-                    if (same && phase2 == OperationPhase.Prepared) SendOperation(sender, Kind.Grant, op);
-                    else if (phase2 != OperationPhase.None) Refuse(sender, op.Id, "locked");
+                    if (same && activePhase == OperationPhase.Prepared) SendOperation(sender, Kind.Grant, op);
+                    else if (activePhase != OperationPhase.None) Refuse(sender, op.Id, "locked");
                     else if (!Validate(player, data, op, out _, out _, out string reason)) Refuse(sender, op.Id, reason);
                     else
                     {
-                        data.SetOwner(ZNet.GetUID()); data.Set(TxKey, op.Id); data.Set(ActorKey, id2); data.Set(FromKey, op.From); data.Set(ToKey, op.To);
+                        data.SetOwner(ZNet.GetUID()); data.Set(TxKey, op.Id); data.Set(ActorKey, actorId); data.Set(FromKey, op.From); data.Set(ToKey, op.To);
                         data.Set(ResultKey, (int)OperationPhase.None); data.Set(DeadlineKey, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 20L);
                         data.Set(PhaseKey, (int)OperationPhase.Prepared); Watch(data.m_uid); ZDOMan.instance.ForceSendZDO(data.m_uid);
                         SendOperation(sender, Kind.Grant, op);
@@ -282,15 +282,15 @@ namespace BuildPieceSwap
                 else if (kind == Kind.Status)
                 {
                     if (!same) Reply(sender, op, OperationPhase.Rejected);
-                    else if (phase2 == OperationPhase.Prepared) Commit(sender, player, data, op);
-                    else if (TransactionRules.IsFinal(phase2)) Reply(sender, op, phase2);
-                    else if (phase2 == OperationPhase.None) Reply(sender, op, (OperationPhase)data.GetInt(ResultKey, (int)OperationPhase.Rejected));
+                    else if (activePhase == OperationPhase.Prepared) Commit(sender, player, data, op);
+                    else if (TransactionRules.IsFinal(activePhase)) Reply(sender, op, activePhase);
+                    else if (activePhase == OperationPhase.None) Reply(sender, op, (OperationPhase)data.GetInt(ResultKey, (int)OperationPhase.Rejected));
                 }
                 else if (!same)
                 { if (kind == Kind.Paid) Reply(sender, op, OperationPhase.Rejected); }
                 else if (kind == Kind.Paid) Commit(sender, player, data, op);
-                else if (kind == Kind.Cancel && phase2 == OperationPhase.Prepared) { data.Set(ResultKey, (int)OperationPhase.Rejected); data.Set(PhaseKey, 0); }
-                else if (kind == Kind.Ack && TransactionRules.IsFinal(phase2)) { data.Set(PhaseKey, 0); ZDOMan.instance.ForceSendZDO(data.m_uid); }
+                else if (kind == Kind.Cancel && activePhase == OperationPhase.Prepared) { data.Set(ResultKey, (int)OperationPhase.Rejected); data.Set(PhaseKey, 0); }
+                else if (kind == Kind.Ack && TransactionRules.IsFinal(activePhase)) { data.Set(PhaseKey, 0); ZDOMan.instance.ForceSendZDO(data.m_uid); }
             }
             catch (Exception error) { Plugin.Log.LogWarning("Ignored incomplete or failed upgrade RPC: " + error); }
         }

@@ -72,9 +72,9 @@ namespace BuildPieceSwap {
             Options = Catalog.Options(source).Where(id => player.NoCostCheat() || player.HaveRequirements(Catalog.Pieces[id], Player.RequirementMode.IsKnown)).ToArray();
             // Hovering another piece clears the status, except while a request is pending. The
             // piece's own id is compared, so the outcome stays when the swap changes its prefab.
-            var piece = view && view.IsValid() ? view.GetZDO().m_uid : ZDOID.None;
-            if (piece != lastSource && !Network.Busy) Status = "";
-            lastSource = piece;
+            var hovered = view && view.IsValid() ? view.GetZDO().m_uid : ZDOID.None;
+            if (hovered != lastSource && !Network.Busy) Status = "";
+            lastSource = hovered;
             Selected = Selection.Selected(source, Options);
             // Scrolling is ignored while a request is pending.
             if (scroll != 0 && !Network.Busy) { Selected = Selection.Scroll(source, Options, -scroll); Status = ""; }

@@ -51,11 +51,11 @@ namespace BuildPieceSwap
             string path = Native.Call<string>(ZInput.instance, "KeyCodeToPath",
                 new object[] { KeyCode.Mouse0, false });
             string mapped = Native.Call<string>(ZInput.instance, "MapKeyFromPath", new object[] { path });
-            var points = Native.Static<Dictionary<string, string>>(typeof(ZInput), "s_keyLocalizationMap");
+            var keyNames = Native.Static<Dictionary<string, string>>(typeof(ZInput), "s_keyLocalizationMap");
             // Falls back to the "hint_primary" text when the mapped key has no localized display
             // name.
             primary.text = Localization.instance.Localize(
-                points.TryGetValue(mapped, out string key) ? key : Texts.Get("hint_primary"));
+                keyNames.TryGetValue(mapped, out string key) ? key : Texts.Get("hint_primary"));
         }
 
         internal static void Destroy()

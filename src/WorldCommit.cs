@@ -91,10 +91,10 @@ internal static class WorldCommit
         {
             var package = new ZPackage(entry.Payload);
             bool destroy = package.ReadBool();
-            ZDOID id2 = package.ReadZDOID();
+            ZDOID uid = package.ReadZDOID();
             if (destroy)
             {
-                Native.Call<object>(ZDOMan.instance, "HandleDestroyedZDO", id2);
+                Native.Call<object>(ZDOMan.instance, "HandleDestroyedZDO", uid);
             }
             else
             {
@@ -103,28 +103,28 @@ internal static class WorldCommit
                 string transaction = package.ReadString();
                 byte[] data = package.ReadByteArray();
 
-                var zdo = ZDOMan.instance.GetZDO(id2);
+                var zdo = ZDOMan.instance.GetZDO(uid);
                 // Already applied with the same prefab and transaction, so it is only watched.
                 if (zdo != null && zdo.GetPrefab() == prefab && zdo.GetString("mironia.vbs.tx", "") == transaction)
                 {
-                    Network.Watch(id2);
+                    Network.Watch(uid);
                     continue;
                 }
 
                 if (zdo == null)
                 {
-                    zdo = Native.Call<ZDO>(ZDOMan.instance, "CreateNewZDO", id2, position, prefab);
+                    zdo = Native.Call<ZDO>(ZDOMan.instance, "CreateNewZDO", uid, position, prefab);
                     var session = Native.Get<long>(ZDOMan.instance, "m_sessionID");
                     // Moves the next local id past a replayed one so new objects never reuse it.
                     // checked throws on overflow.
-                    if (id2.UserID == session && id2.ID >= Native.Get<uint>(ZDOMan.instance, "m_nextUid"))
-                        Native.Set(ZDOMan.instance, "m_nextUid", checked(id2.ID + 1u));
+                    if (uid.UserID == session && uid.ID >= Native.Get<uint>(ZDOMan.instance, "m_nextUid"))
+                        Native.Set(ZDOMan.instance, "m_nextUid", checked(uid.ID + 1u));
                 }
                 Native.Call<object>(zdo, "Deserialize", new ZPackage(data));
                 zdo.SetPosition(position);
                 zdo.SetOwner(ZNet.GetUID());
                 Native.Call<object>(zdo, "IncreaseDataRevision");
-                Network.Watch(id2);
+                Network.Watch(uid);
             }
         }
         // Set only after every entry is replayed, so an exception leaves it false and Tick
