@@ -28,7 +28,7 @@ namespace BuildPieceSwap
         internal static bool IsReserving(PendingPayment payment) { return reserving == payment; }
         internal static bool ServerReady { get; private set; }
         private static long Server { get { return ZNet.instance.IsServer() ? ZNet.GetUID() : Native.Call<long>(ZRoutedRpc.instance, "GetServerPeerID"); } }
-        private static string Protocol { get { return "0.2.1/Valheim-1.0.21/" + Catalog.Signature; } }
+        private static string Protocol { get { return Plugin.PluginVersion + "/Valheim-1.0.21/" + Catalog.Signature; } }
 
         private static ZPackage Packet(Kind kind) { ZPackage package = new ZPackage(); package.Write((int)kind); return package; }
         private static void Send(long peer, ZPackage p) { if (peer == ZNet.GetUID()) Handle(peer, new ZPackage(p.GetArray())); else registered.InvokeRoutedRPC(peer, RpcName, p); }
@@ -40,7 +40,7 @@ namespace BuildPieceSwap
             Send(peer, p);
         }
         internal static bool Busy { get { return requested != null || reserving != null || Player.m_localPlayer && PendingPayment.Read(Player.m_localPlayer) != null; } }
-        internal static bool Locked(ZDO data) { return data != null && (data.GetInt(PhaseKey) != 0 || SwapEngine.IsRecovering(data.m_uid)); }
+        internal static bool Locked(ZDO data) { return data != null && (data.GetInt(PhaseKey) != (int)OperationPhase.None || SwapEngine.IsRecovering(data.m_uid)); }
 
         internal static void Tick()
         {
@@ -53,7 +53,7 @@ namespace BuildPieceSwap
                 SwapEngine.ResetRecoveries(); reserving = null; nextRefresh = nextRetry = nextHello = 0f;
                 registered.Register<ZPackage>(RpcName, Handle); Catalog.Load();
                 foreach (ZDO data in Native.Get<Dictionary<ZDO, ZNetView>>(ZNetScene.instance, "m_instances").Keys)
-                    if (data.GetInt(PhaseKey) != 0) Watch(data.m_uid);
+                    if (data.GetInt(PhaseKey) != (int)OperationPhase.None) Watch(data.m_uid);
             }
             WorldCommit.Tick();
             foreach (KeyValuePair<ZDOID, int> pair in refreshes.ToArray())
@@ -92,9 +92,9 @@ namespace BuildPieceSwap
                 {
                     ZDO data = ZDOMan.instance.GetZDO(id);
                     if (SwapEngine.IsRecovering(id)) continue;
-                    if (data == null || data.GetInt(PhaseKey) == 0) { watched.Remove(id); continue; }
-                    if (ZNet.instance.IsServer() && data.GetInt(PhaseKey) == 1 && data.GetLong(DeadlineKey, 0L) < DateTimeOffset.UtcNow.ToUnixTimeSeconds())
-                    { data.Set(ResultKey, (int)OperationPhase.Rejected); data.Set(PhaseKey, 0); }
+                    if (data == null || data.GetInt(PhaseKey) == (int)OperationPhase.None) { watched.Remove(id); continue; }
+                    if (ZNet.instance.IsServer() && data.GetInt(PhaseKey) == (int)OperationPhase.Prepared && data.GetLong(DeadlineKey, 0L) < DateTimeOffset.UtcNow.ToUnixTimeSeconds())
+                    { data.Set(ResultKey, (int)OperationPhase.Rejected); data.Set(PhaseKey, (int)OperationPhase.None); }
                     if (data.GetPrefab() == data.GetInt(ToKey)) SwapEngine.Refresh(data);
                     if (announce && TransactionRules.IsFinal((OperationPhase)data.GetInt(PhaseKey)))
                     {
@@ -289,8 +289,8 @@ namespace BuildPieceSwap
                 else if (!same)
                 { if (kind == Kind.Paid) Reply(sender, op, OperationPhase.Rejected); }
                 else if (kind == Kind.Paid) Commit(sender, player, data, op);
-                else if (kind == Kind.Cancel && activePhase == OperationPhase.Prepared) { data.Set(ResultKey, (int)OperationPhase.Rejected); data.Set(PhaseKey, 0); }
-                else if (kind == Kind.Ack && TransactionRules.IsFinal(activePhase)) { data.Set(PhaseKey, 0); ZDOMan.instance.ForceSendZDO(data.m_uid); }
+                else if (kind == Kind.Cancel && activePhase == OperationPhase.Prepared) { data.Set(ResultKey, (int)OperationPhase.Rejected); data.Set(PhaseKey, (int)OperationPhase.None); }
+                else if (kind == Kind.Ack && TransactionRules.IsFinal(activePhase)) { data.Set(PhaseKey, (int)OperationPhase.None); ZDOMan.instance.ForceSendZDO(data.m_uid); }
             }
             catch (Exception error) { Plugin.Log.LogWarning("Ignored incomplete or failed upgrade RPC: " + error); }
         }

@@ -106,7 +106,7 @@ internal static class SwapEngine
             {
                 pair.Value.guard.Dispose();
                 var zdo = pair.Value.data;
-                zdo.Set("mironia.vbs.result", 3); zdo.Set("mironia.vbs.phase", 3); ZDOMan.instance.ForceSendZDO(zdo.m_uid);
+                zdo.Set(Network.ResultKey, (int)OperationPhase.Rejected); zdo.Set(Network.PhaseKey, (int)OperationPhase.Rejected); ZDOMan.instance.ForceSendZDO(zdo.m_uid);
                 recovering.Remove(pair.Key);
             }
             catch { }
@@ -178,10 +178,10 @@ internal static class SwapEngine
     /// </summary>
     internal static void RestoreScale(ZDO __0, GameObject __result)
     {
-        if (__result && __0.GetString("mironia.vbs.tx", "").Length != 0)
+        if (__result && __0.GetString(Network.TxKey, "").Length != 0)
         {
             __result.transform.localScale = __0.GetVec3(ScaleKey, __result.transform.localScale);
-            if (__0.GetInt("mironia.vbs.phase", 0) != 0) Network.Watch(__0.m_uid);
+            if (__0.GetInt(Network.PhaseKey, 0) != (int)OperationPhase.None) Network.Watch(__0.m_uid);
         }
     }
 }

@@ -105,7 +105,7 @@ internal static class WorldCommit
 
                 var zdo = ZDOMan.instance.GetZDO(uid);
                 // Already applied with the same prefab and transaction, so it is only watched.
-                if (zdo != null && zdo.GetPrefab() == prefab && zdo.GetString("mironia.vbs.tx", "") == transaction)
+                if (zdo != null && zdo.GetPrefab() == prefab && zdo.GetString(Network.TxKey, "") == transaction)
                 {
                     Network.Watch(uid);
                     continue;
