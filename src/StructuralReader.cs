@@ -228,10 +228,9 @@ internal static class StructuralReader
         var safe = Safe(piece, out reason);
         var view = piece.GetComponent<ZNetView>();
         var prefab = Native.PrefabName(piece.gameObject);
-        string network;
         // Network text is empty without a ZNetView. nominalScale, when given, replaces the actual
         // scale.
-        network = !view ? "" : CompatibilityIndex.Fields(view.m_type.ToString(), view.m_persistent.ToString(),
+        string network = !view ? "" : CompatibilityIndex.Fields(view.m_type.ToString(), view.m_persistent.ToString(),
                 view.m_distant.ToString(), view.m_syncInitialScale.ToString(),
                 Point(nominalScale ?? piece.transform.localScale));
         // Resources without an item are skipped, and the sort makes recipe order irrelevant.

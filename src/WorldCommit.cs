@@ -84,7 +84,7 @@ internal static class WorldCommit
         recovered = false;
         world = id;
         journal = new DurableJournal(Path.Combine(BepInEx.Paths.ConfigPath,
-            "VanillaBuildSwap", "world-" + id.ToString() + ".journal"));
+            "VanillaBuildSwap", "world-" + id + ".journal"));
         // Replays in sequence order. A payload holds a destroy flag and id, then position, prefab,
         // transaction and data.
         foreach (var entry in journal.Entries.Values.OrderBy(e => e.Sequence))
