@@ -1,6 +1,4 @@
-using System;
 using System.IO;
-using System.Linq;
 using BepInEx;
 using BuildPieceSwap.Core;
 using HarmonyLib;

@@ -1,5 +1,3 @@
-using System.Linq;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 

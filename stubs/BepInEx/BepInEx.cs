@@ -3,7 +3,6 @@
 // Plain working replacement for running the mod outside the game.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
 using UnityEngine;

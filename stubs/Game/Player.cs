@@ -2,7 +2,6 @@
 // mode and hover, the camera's zoom, key input names, localization and the HUD widgets the mod
 // reads (hover name, piece health bar, inventory grid, key hints). Plain working replacement for
 // running the mod outside the game; nothing is drawn.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
